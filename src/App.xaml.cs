@@ -259,7 +259,11 @@ namespace Solredex.CC
             head.Deserialize(message, 0);
             lock (AppStaticData.SendList)
             {
-                AppStaticData.SendList.RemoveAll(m => m.ID == head.Sequence);
+                //重发的请求得到的重复应答只处理一次
+                if (AppStaticData.SendList.RemoveAll(m => m.ID == head.Sequence) == 0)
+                {
+                    return;
+                }
             }
             if (head.Command == Solredex.CC.Protocols.Commands.LoginTokenReply)
             {

@@ -53,6 +53,8 @@ namespace CCServer
         private readonly List<Account> m_Accounts;
         private readonly Dictionary<string, string> m_Tokens = new Dictionary<string, string>();
         private readonly Dictionary<long, Session> m_Sessions = new Dictionary<long, Session>();
+        private readonly Dictionary<string, Head> m_Replies = new Dictionary<string, Head>();
+        private readonly Queue<string> m_ReplyKeys = new Queue<string>();
         private readonly string m_FilesPath;
         private UdpService m_Udp;
         private HttpListener m_Http;
@@ -113,7 +115,18 @@ namespace CCServer
             Head reply;
             lock (this)
             {
-                reply = Handle(message, ep);
+                // 客户端重发的请求不再执行，回送原来的应答
+                string key = ep + "/" + Read<Head>(message).Sequence;
+                if (!m_Replies.TryGetValue(key, out reply))
+                {
+                    reply = Handle(message, ep);
+                    m_Replies[key] = reply;
+                    m_ReplyKeys.Enqueue(key);
+                    if (m_ReplyKeys.Count > 1000)
+                    {
+                        m_Replies.Remove(m_ReplyKeys.Dequeue());
+                    }
+                }
             }
             if (reply != null)
             {

@@ -59,7 +59,7 @@ namespace Solredex.CC.Tests
 
             public T Ask<T>(Head request) where T : Head, new()
             {
-                request.Sequence = ++m_Sequence;
+                request.Sequence = request.Sequence == 0 ? ++m_Sequence : request.Sequence;
                 if (request is SessionRequest session)
                 {
                     session.SessionKey = session.SessionKey == 0 ? SessionKey : session.SessionKey;
@@ -146,6 +146,11 @@ namespace Solredex.CC.Tests
             Client zhangsan = new Client(m_Server.UdpEndPoint, "zhangsan");
             Assert.Equal(MessageCode.NotLogin, zhangsan.Ask<GroupDataReply>(new GroupDataRequest(Protocols.Version.V_0001, 0, Flags.DataDownload) { SessionKey = 10001 }).MessageCode);
             Assert.Equal(MessageCode.LoginErrer, zhangsan.Login("wrong").MessageCode);
+
+            // RepSend 重发的请求得到同一个应答
+            LoginTokenRequest tokenRequest = new LoginTokenRequest(Protocols.Version.V_0001, 0, 10) { UserIdentity = Encoding.ASCII.GetBytes("zhangsan") };
+            byte[] token = zhangsan.Ask<LoginTokenReply>(tokenRequest).LoginToken;
+            Assert.Equal(token, zhangsan.Ask<LoginTokenReply>(tokenRequest).LoginToken);
 
             LoginReply login = zhangsan.Login("123456");
             Assert.Equal(MessageCode.OK, login.MessageCode);
