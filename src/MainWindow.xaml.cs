@@ -670,6 +670,16 @@ namespace Solredex.CC
             bnt_SolredexMini.Click += new RoutedEventHandler(bnt_SolredexWebBrowser_Click);
             lbox_LeftMenu.Items.Add(bnt_SolredexMini);
 
+            Button bnt_Remind = new Button();
+            SetButtonStyle(bnt_Remind, "RemindIconBrush", "提醒功能");
+            bnt_Remind.Click += new RoutedEventHandler(bnt_RemindControl_Click);
+            lbox_LeftMenu.Items.Add(bnt_Remind);
+
+            Button bnt_ITasks = new Button();
+            SetButtonStyle(bnt_ITasks, "ITasksIconBrush", "个人任务");
+            bnt_ITasks.Click += new RoutedEventHandler(bnt_ITasksControl_Click);
+            lbox_LeftMenu.Items.Add(bnt_ITasks);
+
             List<Button> list = new List<Button>();
             list.Add(bnt_ContactsManager);
             list.Add(bnt_CarteManager);

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Solredex.CC.AppStaticHelper;
-using Solredex.CC.AppStaticHelper.WebServices;
 using Solredex.CC.ContactsManagerControl;
 using Solredex.CC.DigitalHelper;
 using Solredex.CC.MainModel;
@@ -27,7 +26,7 @@ namespace Solredex.CC.SearchContact
             sp_Add.Visibility = Visibility.Collapsed;
             try
             {
-                m_Result = new AccountService().GetAccountInfoByIdetity(AppStaticData.CurrentUserInfo.AccountID.Value, AppStaticData.CurrentUserInfo.Token, txt_Identity.Text.Trim());
+                m_Result = new AppStaticHelper.WebServices.AccountService().GetAccountInfoByIdetity(AppStaticData.CurrentUserInfo.AccountID.Value, AppStaticData.CurrentUserInfo.Token, txt_Identity.Text.Trim());
                 txt_Result.Text = m_Result == null ? "没有找到该联系人。" : string.Format("{0}({1})\n{2} {3}", m_Result.RealName, m_Result.UserIdentity, m_Result.CompanyName, m_Result.Position);
             }
             catch (Exception)
@@ -52,7 +51,7 @@ namespace Solredex.CC.SearchContact
             int code;
             try
             {
-                code = new AccountService().AddFriendCard(AppStaticData.CurrentUserInfo.AccountID.Value, AppStaticData.CurrentUserInfo.Token, group.GroupID, m_Result.AccountID);
+                code = new AppStaticHelper.WebServices.AccountService().AddFriendCard(AppStaticData.CurrentUserInfo.AccountID.Value, AppStaticData.CurrentUserInfo.Token, group.GroupID, m_Result.AccountID);
             }
             catch (Exception)
             {
