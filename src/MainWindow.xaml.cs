@@ -191,6 +191,10 @@ namespace Solredex.CC
                     byte[] buffer = new byte[2048];
                     int size = (int)request.Serialize(buffer, 0);
                     AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
+                    //登录应答后 LoginStatusShow 显示此状态，心跳恢复
+                    AppStaticData.CurrentUserInfo.ActiveState = state.Loginstatus;
+                    m_ApplicationNetStatusTime.Start();
+                    m_ApplicationHeartbeatUserStatusTime.Start();
                 }
                 else
                 {
@@ -1427,7 +1431,7 @@ namespace Solredex.CC
                                 warWindow.SetWarningText("您的密码有误，请重新登陆！");
                                 warWindow.Owner = this;
                                 warWindow.ShowDialog();
-                                this.Close();
+                                System.Windows.Application.Current.Shutdown();
                             }));
                         }
                     }
