@@ -102,6 +102,21 @@ namespace CCServer
 
         private Account Find(long accountID) => m_Accounts.Find(a => a.AccountID == accountID);
 
+        /// <summary>
+        /// 会话号所属的已登录账号
+        /// </summary>
+        private Account LoggedIn(uint sessionKey) => m_Sessions.ContainsKey(sessionKey) ? Find(sessionKey) : null;
+
+        /// <summary>
+        /// 写入 16 字节的定长字段（多余截去，不足补 0）
+        /// </summary>
+        private static void WriteFixed(MemoryStream stream, byte[] text)
+        {
+            byte[] field = new byte[16];
+            Array.Copy(text, field, Math.Min(16, text.Length));
+            stream.Write(field);
+        }
+
         private static T Read<T>(byte[] message) where T : Head, new()
         {
             T packet = new T();
@@ -199,8 +214,8 @@ namespace CCServer
         private GroupDataReply GroupData(GroupDataRequest request)
         {
             GroupDataReply reply = new GroupDataReply(request.Version, request.Sequence, request.Flag);
-            Account account = Find(request.SessionKey);
-            if (!m_Sessions.ContainsKey(request.SessionKey) || account == null)
+            Account account = LoggedIn(request.SessionKey);
+            if (account == null)
             {
                 reply.MessageCode = MessageCode.NotLogin;
                 return reply;
@@ -234,11 +249,8 @@ namespace CCServer
             MemoryStream stream = new MemoryStream();
             foreach (Group group in groups)
             {
-                byte[] name = new byte[16];
-                byte[] text = Encoding.Unicode.GetBytes(group.GroupName ?? "");
-                Array.Copy(text, name, Math.Min(16, text.Length));
                 stream.Write(BitConverter.GetBytes(group.GroupID));
-                stream.Write(name);
+                WriteFixed(stream, Encoding.Unicode.GetBytes(group.GroupName ?? ""));
             }
             reply.GroupCount = groups.Count;
             reply.GroupData = stream.ToArray();
@@ -248,8 +260,8 @@ namespace CCServer
         private FriendDataReply FriendData(FriendDataRequest request)
         {
             FriendDataReply reply = new FriendDataReply(request.Version, request.Sequence, request.Flag);
-            Account account = Find(request.SessionKey);
-            if (!m_Sessions.ContainsKey(request.SessionKey) || account == null)
+            Account account = LoggedIn(request.SessionKey);
+            if (account == null)
             {
                 reply.MessageCode = MessageCode.NotLogin;
                 return reply;
@@ -257,12 +269,9 @@ namespace CCServer
             MemoryStream stream = new MemoryStream();
             foreach (Friend friend in account.Friends)
             {
-                byte[] identity = new byte[16];
-                byte[] text = Encoding.ASCII.GetBytes(Find(friend.AccountID).UserIdentity);
-                Array.Copy(text, identity, Math.Min(16, text.Length));
                 stream.Write(BitConverter.GetBytes(friend.AccountID));
                 stream.Write(BitConverter.GetBytes(friend.GroupID));
-                stream.Write(identity);
+                WriteFixed(stream, Encoding.ASCII.GetBytes(Find(friend.AccountID).UserIdentity));
             }
             reply.FriendCount = account.Friends.Count;
             reply.FriendData = stream.ToArray();

@@ -159,6 +159,7 @@ namespace Solredex.CC.Tests
             friend.PropertyChanged += (s, e) => { };
             ObservableCollection<CarteGroup> list = new ObservableCollection<CarteGroup> { new CarteGroup { GroupID = null, GroupName = "我的关系" }, new CarteGroup { GroupID = 1, GroupName = "同事" } };
             list[1].FriedList.Add(friend);
+            list[1].FriedList.CollectionChanged += (s, e) => { };
 
             ObservableCollection<CarteGroup> read = Binary.Deserialize(Binary.Serialize(list)) as ObservableCollection<CarteGroup>;
 

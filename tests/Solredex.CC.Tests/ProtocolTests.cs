@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Text;
+using Solredex.CC.DigitalHelper;
+using Solredex.CC.Protocol;
 using Solredex.CC.Protocols;
 using Xunit;
 
@@ -8,9 +10,9 @@ namespace Solredex.CC.Tests
 {
     public class ProtocolTests
     {
-        private static byte[] Write(Head packet)
+        private static byte[] Write(Head packet, int bufferSize = 2048)
         {
-            byte[] buffer = new byte[2048];
+            byte[] buffer = new byte[bufferSize];
             int size = packet.Serialize(buffer, 0);
             Array.Resize(ref buffer, size);
             return buffer;
@@ -57,24 +59,29 @@ namespace Solredex.CC.Tests
         }
 
         [Fact]
-        public void IMRequestReadsFromStream()
+        public void IMRequestWithAFilePieceFitsADatagramAndReadsFromStream()
         {
+            // SendTransfer 的缓冲区是一个数据报（65507 字节），分包 16 KB
             DateTime now = new DateTime(2026, 12, 13, 10, 30, 0, DateTimeKind.Local);
+            byte[] piece = new byte[16384];
+            piece[16383] = 7;
             IMRequest request = new IMRequest(0, 0, 0)
             {
                 SendUserIdentity = "张三",
                 SendDateTime = now,
                 FragmentID = 66,
-                Message = new byte[] { 1, 2, 3 }
+                Message = P2PHelper.GetBinaryFormatData(new TransferModel { Id = "f1", FileNumber = 3, FileByte = piece })
             };
             IMRequest read = new IMRequest(0, 0, 0);
-            read.Deserialize(new MemoryStream(Write(request)), 0);
+            read.Deserialize(new MemoryStream(Write(request, 65507)), 0);
 
             Assert.Equal(Commands.MessageRequest, read.Command);
             Assert.Equal("张三", read.SendUserIdentity);
             Assert.Equal(now, read.SendDateTime);
             Assert.Equal(66, read.FragmentID);
-            Assert.Equal(new byte[] { 1, 2, 3 }, read.Message);
+            TransferModel transfer = (TransferModel)P2PHelper.RetrieveObject(read.Message);
+            Assert.Equal(3, transfer.FileNumber);
+            Assert.Equal(piece, transfer.FileByte);
         }
 
         [Fact]
