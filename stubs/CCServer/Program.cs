@@ -46,6 +46,7 @@ namespace CCServer
         public IPEndPoint EndPoint;
         public byte[] SocketAddress;
         public byte State;
+        public string LoginToken;
     }
 
     public class Server
@@ -166,11 +167,13 @@ namespace CCServer
                         LoginRequest request = Read<LoginRequest>(message);
                         LoginReply reply = new LoginReply(head.Version, head.Sequence, head.Flag) { UserIdentity = request.UserIdentity, MessageCode = MessageCode.LoginErrer };
                         Account account = Find(Ascii(request.UserIdentity));
-                        if (account != null && account.Password == Ascii(request.Password)
-                            && m_Tokens.TryGetValue(account.UserIdentity, out string token) && token == Ascii(request.LoginToken))
+                        string loginToken = Ascii(request.LoginToken);
+                        // 密码与最近的令牌相符；或不带密码，带着当前会话登录时的令牌（离线后重新上线）
+                        if (account != null && (account.Password == Ascii(request.Password) && m_Tokens.TryGetValue(account.UserIdentity, out string token) && token == loginToken
+                            || Ascii(request.Password) == "" && m_Sessions.TryGetValue(account.AccountID, out Session current) && current.LoginToken == loginToken))
                         {
                             // 新的登录替换原来的会话
-                            m_Sessions[account.AccountID] = new Session { EndPoint = ep, SocketAddress = request.SocketAddress, State = request.ActiveState };
+                            m_Sessions[account.AccountID] = new Session { EndPoint = ep, SocketAddress = request.SocketAddress, State = request.ActiveState, LoginToken = loginToken };
                             reply.MessageCode = MessageCode.OK;
                             reply.SessionKey = (uint)account.AccountID;
                         }
@@ -313,11 +316,8 @@ namespace CCServer
         private void Serve(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
-            NameValueCollection form = HttpUtility.ParseQueryString(request.Url.Query);
-            if (request.HttpMethod == "POST")
-            {
-                form.Add(HttpUtility.ParseQueryString(new StreamReader(request.InputStream).ReadToEnd()));
-            }
+            // POST 的字段只取正文（表单提交回带查询串的同一地址）
+            NameValueCollection form = HttpUtility.ParseQueryString(request.HttpMethod == "POST" ? new StreamReader(request.InputStream).ReadToEnd() : request.Url.Query);
             string path = request.Url.AbsolutePath;
             string method = path.Substring(path.LastIndexOf('/') + 1);
             int status = 200;
@@ -334,7 +334,7 @@ namespace CCServer
                 else if (path.StartsWith("/AccountService/") && caller != null)
                 {
                     type = "text/xml; charset=utf-8";
-                    body = method == "AddFriendCard" ? Xml(AddFriendCard(caller, form)) : Xml(AccountInfo(method == "GetAccountInfoByID" ? Find(long.Parse(form["targetID"])) : Find(form["identity"])));
+                    body = method == "AddFriendCard" ? Xml(AddFriendCard(caller, form)) : Xml(AccountInfo(method == "GetAccountInfoByID" ? Find(long.Parse(form["targetID"])) : Find(form["identity"]), caller));
                 }
                 else if (path == "/mini")
                 {
@@ -369,14 +369,17 @@ namespace CCServer
             return account != null && m_Tokens.TryGetValue(account.UserIdentity, out string token) && token == (form["token"] ?? form["Token"]) ? account : null;
         }
 
-        private AccountInfoModel AccountInfo(Account account)
+        /// <summary>
+        /// 账号资料；隐身的账号对别人是离线，对自己是它的真实状态
+        /// </summary>
+        private AccountInfoModel AccountInfo(Account account, Account caller)
         {
             if (account == null)
             {
                 return null;
             }
             AccountInfoModel info = (AccountInfoModel)Generic.copyObject2Vo(account, new AccountInfoModel());
-            info.ActiveState = m_Sessions.TryGetValue(account.AccountID, out Session session) && session.State == ActiveStates.OnLine ? ActiveStates.OnLine : ActiveStates.OffLine;
+            info.ActiveState = m_Sessions.TryGetValue(account.AccountID, out Session session) && (session.State == ActiveStates.OnLine || account == caller) ? session.State : ActiveStates.OffLine;
             return info;
         }
 
