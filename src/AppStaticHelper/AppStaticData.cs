@@ -67,7 +67,7 @@ namespace Solredex.CC.AppStaticHelper
         }
 
         /// <summary>
-        /// 发送线程：新加入的包立即发送，未收到应答的约每秒重发一次，发送 5 次后放弃
+        /// 发送线程：新加入的包立即发送，未收到应答的约每 3 秒重发一次（App.Reve 处理每个应答要 1 秒），发送 5 次后放弃
         /// </summary>
         public static void RepSend()
         {
@@ -81,7 +81,7 @@ namespace Solredex.CC.AppStaticHelper
                     if (resend)
                     {
                         SendList.RemoveAll(m => m.SendCount >= 5);
-                        resendTime = DateTime.Now.AddSeconds(1);
+                        resendTime = DateTime.Now.AddSeconds(3);
                     }
                     foreach (SendInfoModel item in SendList.Where(m => resend || m.SendCount == 0))
                     {

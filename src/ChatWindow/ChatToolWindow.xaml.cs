@@ -173,7 +173,7 @@ namespace Solredex.CC.ChatWindow
             accept.Click += (sender, e) =>
             {
                 SaveFileDialog dialog = new SaveFileDialog { FileName = model.FileName };
-                if (dialog.ShowDialog(this) != true || item.Closed)
+                if (!CheckAddress() || dialog.ShowDialog(this) != true || item.Closed)
                 {
                     return;
                 }

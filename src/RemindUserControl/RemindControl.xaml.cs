@@ -49,6 +49,12 @@ namespace Solredex.CC.RemindUserControl
             int type = cbox_Type.SelectedIndex;
             int week = wp_Week.Children.OfType<CheckBox>().Where(m => m.IsChecked == true).Sum(m => int.Parse((string)m.Tag));
             DateTime time;
+            DateTime date = type == 0 ? dp_Date.SelectedDate ?? DateTime.Today : DateTime.Today;
+            // 每周提醒的日期取今天起第一个勾选了的星期（1 星期一 … 64 星期日）
+            while (type == 2 && week != 0 && (week & (1 << ((int)date.DayOfWeek + 6) % 7)) == 0)
+            {
+                date = date.AddDays(1);
+            }
             if (txt_Title.Text.Trim().Length == 0)
             {
                 Warn(this, "请输入提醒标题。");
@@ -57,7 +63,7 @@ namespace Solredex.CC.RemindUserControl
             {
                 Warn(this, "请选择每周提醒的星期。");
             }
-            else if (TryGetTime(this, type == 0 ? dp_Date.SelectedDate ?? DateTime.Today : DateTime.Today, txt_Time.Text, out time))
+            else if (TryGetTime(this, date, txt_Time.Text, out time))
             {
                 m_RemindDAL.Add(new RemindModel
                 {
