@@ -290,9 +290,14 @@ namespace Solredex.CC
                 }
                 else if (reply.MessageCode == MessageCode.Errer)
                 {
-                    WarningWindow warningWindow = new WarningWindow();
-                    warningWindow.SetWarningText("连接服务器错错,代码x100000215！");
-                    warningWindow.ShowDialog();
+                    m_logWait.Dispatcher.Invoke(new Action(() =>
+                    {
+                        WarningWindow warningWindow = new WarningWindow();
+                        warningWindow.SetWarningText("连接服务器错错,代码x100000215！");
+                        warningWindow.Owner = m_logWait;
+                        warningWindow.ShowDialog();
+                        m_logWait.Close();
+                    }));
                 }
                 else if (reply.MessageCode == MessageCode.AddressRedirect)
                 {
@@ -318,6 +323,7 @@ namespace Solredex.CC
 
                     RegistryKey reg = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion");
                     loginRecordRequest.Platform = System.Text.Encoding.ASCII.GetBytes(DigitalConvert.ToString(reg.GetValue("ProductName"),""));
+                    reg.Close();
                     loginRecordRequest.SessionKey = reply.SessionKey;
                     loginRecordRequest.UserAgent = null;
                     loginRecordRequest.UserIdentity = reply.UserIdentity;
@@ -521,7 +527,6 @@ namespace Solredex.CC
                                     AppStaticData.CurrentUserInfo.CardImage = AppStaticData.DefaultCardImage;
                                 }
 
-                                AppStaticData.GroupFriendList[0].FriedList.Insert(0, AppStaticData.CurrentUserInfo);
                                 loginTimeout.Stop();
                                 isLoginSuccess = false;
                                 AppStaticData.LocalAccountInfoModelList.Clear();
@@ -529,6 +534,7 @@ namespace Solredex.CC
                                 {
                                     lock (AppStaticData.GroupFriendList)
                                     {
+                                        AppStaticData.GroupFriendList[0].FriedList.Insert(0, AppStaticData.CurrentUserInfo);
                                         foreach (AccountInfoModel group in list_Friend)
                                         {
                                             CarteGroup carte = AppStaticData.GroupFriendList.FirstOrDefault(m => m.GroupID == group.GroupID);

@@ -147,10 +147,10 @@ namespace Solredex.CC
                                     uint sequence = AppStaticData.Sequence;
                                     ActiveStateRequest request = new ActiveStateRequest(Protocols.Version.V_0001, sequence, 10);
 
-                                    request.SessionKey = (uint)enty.AccountID;
+                                    request.SessionKey = (uint)AppStaticData.CurrentUserInfo.AccountID;
                                     request.SocketAddress = App.GetIPEndPointListen().ToArray();
-                                    request.UserIdentity = System.Text.Encoding.ASCII.GetBytes(enty.UserIdentity);
-                                    request.TargetID = (uint)AppStaticData.CurrentUserInfo.AccountID;
+                                    request.TargetUserIdentity = System.Text.Encoding.ASCII.GetBytes(enty.UserIdentity);
+                                    request.TargetID = (uint)enty.AccountID;
                                     request.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
 
                                     request.ActiveState = state.Loginstatus;
@@ -233,6 +233,7 @@ namespace Solredex.CC
 
         #region 用户主窗体定时器
         private System.Windows.Threading.DispatcherTimer m_RemindAvatarTimer;//提醒
+        private string m_RemindMinute;//提醒已检查过的分钟
         private System.Windows.Threading.DispatcherTimer m_ApplicationHeartbeatUserStatusTime;//心跳包，用户离线时状态
         private System.Windows.Threading.DispatcherTimer m_ApplicationNetStatusTime;//定时判断网络是否正常
         private MiniWindow m_MiniWindow;
@@ -308,26 +309,32 @@ namespace Solredex.CC
             if (AppStaticData.CurrentUserInfo.ActiveState != ActiveStates.OffLine)
             {
                 System.Threading.Monitor.Enter(AppStaticData.GroupFriendList);
-                foreach (CarteGroup group in AppStaticData.GroupFriendList)
+                try
                 {
-                    foreach (AccountInfoModel enty in group.FriedList)
+                    foreach (CarteGroup group in AppStaticData.GroupFriendList)
                     {
-                        uint sequence = AppStaticData.Sequence;
-                        ActiveStateRequest request = new ActiveStateRequest(Protocols.Version.V_0001, sequence, 170);
+                        foreach (AccountInfoModel enty in group.FriedList)
+                        {
+                            uint sequence = AppStaticData.Sequence;
+                            ActiveStateRequest request = new ActiveStateRequest(Protocols.Version.V_0001, sequence, 170);
 
-                        request.SessionKey = (uint)AppStaticData.CurrentUserInfo.AccountID;
-                        request.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
-                        request.TargetID = (uint)enty.AccountID;
-                        request.TargetUserIdentity = System.Text.Encoding.ASCII.GetBytes(enty.UserIdentity);
-                        request.SocketAddress = App.GetIPEndPointListen().ToArray();
-                        request.ActiveState = (byte)enty.ActiveState;
+                            request.SessionKey = (uint)AppStaticData.CurrentUserInfo.AccountID;
+                            request.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
+                            request.TargetID = (uint)enty.AccountID;
+                            request.TargetUserIdentity = System.Text.Encoding.ASCII.GetBytes(enty.UserIdentity);
+                            request.SocketAddress = App.GetIPEndPointListen().ToArray();
+                            request.ActiveState = (byte)enty.ActiveState;
 
-                        byte[] buffer = new byte[2048];
-                        int size = (int)request.Serialize(buffer, 0);
-                        AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
+                            byte[] buffer = new byte[2048];
+                            int size = (int)request.Serialize(buffer, 0);
+                            AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
+                        }
                     }
                 }
-                System.Threading.Monitor.Exit(AppStaticData.GroupFriendList);
+                finally
+                {
+                    System.Threading.Monitor.Exit(AppStaticData.GroupFriendList);
+                }
             }
         }
 
@@ -569,6 +576,13 @@ namespace Solredex.CC
 
         void m_RemindAvatarTimer_Tick(object sender, EventArgs e)
         {
+            //59秒一次，同一分钟的第二次不再提醒
+            string minute = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+            if (minute == m_RemindMinute)
+            {
+                return;
+            }
+            m_RemindMinute = minute;
             int year = DateTime.Now.Year;
             int month =DateTime.Now.Month;
             int day =DateTime.Now.Day;
@@ -917,6 +931,10 @@ namespace Solredex.CC
                                 break;
                             }
                         }
+                        if (dataArray.Count == 5)
+                        {
+                            break;
+                        }
                     }
                 }
                 args.DataSource = dataArray;
@@ -1025,7 +1043,10 @@ namespace Solredex.CC
                                 }
                                 else if (_ActiveStateReply.ActiveState == ActiveStates.OffLine)//本地改变用户状态
                                 {
-                                    LoginStatusShow(ActiveStates.OffLine);
+                                    Dispatcher.Invoke(new Action(() =>
+                                    {
+                                        LoginStatusShow(ActiveStates.OffLine);
+                                    }));
                                 }
                             }
                             else
@@ -1392,6 +1413,7 @@ namespace Solredex.CC
                             LoginRecordRequest request = new LoginRecordRequest(Protocols.Version.V_0001, sequence, 10);
                             RegistryKey software = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion");
                             request.Platform = System.Text.Encoding.ASCII.GetBytes(DigitalConvert.ToString(software.GetValue("ProductName"), ""));
+                            software.Close();
                             request.SessionKey = loginReply.SessionKey;
                             request.UserAgent = null;
                             request.UserIdentity = loginReply.UserIdentity;
@@ -1402,8 +1424,13 @@ namespace Solredex.CC
                             int size = (int)request.Serialize(buffer, 0);
                             AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
                             Thread.Sleep(1000);
-                            AppStaticData.TreeViewItemList.Clear();
-                            AppStaticData.m_ContactsManagerTabControl = null;
+                            //重建人脉管理：本地搜索、离线和分组应答都用到它
+                            Dispatcher.Invoke(new Action(() =>
+                            {
+                                AppStaticData.TreeViewItemList.Clear();
+                                AppStaticData.m_ContactsManagerTabControl = null;
+                                bnt_ContactsControl_Click(null, null);
+                            }));
                             UserInfoDAL file = new UserInfoDAL(System.Windows.Application.Current.Properties["DataBasePath"] + "\\info.db");
                             file.Create(new CarteInfoModel()
                             {
