@@ -310,7 +310,18 @@ namespace Solredex.CC
                 if (reply.MessageCode == MessageCode.OK)
                 {
                     #region 加载客户端数据
-                    CreateLoadSQLiteDB(AppStaticData.CurrentUserInfo.UserIdentity, config["ApplicationDocumentPath"] + "\\Mycc Files\\" + AppStaticData.CurrentUserInfo.UserIdentity);
+                    if (!CreateLoadSQLiteDB(AppStaticData.CurrentUserInfo.UserIdentity, config["ApplicationDocumentPath"] + "\\Mycc Files\\" + AppStaticData.CurrentUserInfo.UserIdentity))
+                    {
+                        m_logWait.Dispatcher.Invoke(new Action(() =>
+                        {
+                            WarningWindow warningWindow = new WarningWindow();
+                            warningWindow.SetWarningText("创建用户数据失败！");
+                            warningWindow.Owner = m_logWait;
+                            warningWindow.ShowDialog();
+                            m_logWait.Close();
+                        }));
+                        return;
+                    }
 
                     lock (AppStaticData.CurrentUserInfo)
                     {
@@ -555,7 +566,7 @@ namespace Solredex.CC
         #endregion
 
         #region 创建数据库
-        private static void CreateLoadSQLiteDB(string account, string path)
+        private static bool CreateLoadSQLiteDB(string account, string path)
         {
             try
             {
@@ -583,9 +594,11 @@ namespace Solredex.CC
                     CreateSqliteDataTable createSqliteDataTable = new CreateSqliteDataTable(path + "\\individualtask.db");
                     createSqliteDataTable.CreateTable("CREATE TABLE IndividualTask(ID INTEGER PRIMARY KEY AUTOINCREMENT,Title TEXT,IndividualTaskTime Datatime,Remarks TEXT)");
                 }
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
         }
         #endregion

@@ -201,8 +201,15 @@ namespace Solredex.CC
                     AppStaticData.CurrentUserInfo.ActiveState = state.Loginstatus;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                cbox_State.SelectionChanged -= new SelectionChangedEventHandler(cbox_State_SelectionChanged);
+                LoginStatusShow(AppStaticData.CurrentUserInfo.ActiveState);
+                cbox_State.SelectionChanged += new SelectionChangedEventHandler(cbox_State_SelectionChanged);
+                WarningWindow warWindow = new WarningWindow();
+                warWindow.SetWarningText("切换状态失败：" + ex.Message);
+                warWindow.Owner = this;
+                warWindow.ShowDialog();
             }
         }
 
