@@ -126,11 +126,11 @@ namespace Solredex.CC
                     {
                         #region 向服务端发送获取token请求
                         uint seq = AppStaticData.Sequence;
-                        LoginTokenRequest loginTokenRequest = new LoginTokenRequest(Protocols.Version.V_0001, seq, (ushort)10);
+                        LoginTokenRequest loginTokenRequest = new LoginTokenRequest(Protocols.Version.V_0001, seq, 10);
                         loginTokenRequest.SocketAddress = GetIPEndPointListen().ToArray();
                         loginTokenRequest.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
                         byte[] sendBuffer = new byte[2048];
-                        int tokenRequestSize = (int)loginTokenRequest.Serialize(sendBuffer, 0);
+                        int tokenRequestSize = loginTokenRequest.Serialize(sendBuffer, 0);
                         AppStaticData.AddSendList(new SendInfoModel { ID = seq, Sendbuffer = sendBuffer, Size = tokenRequestSize, SendIp = AppStaticData.ServerIp });
                         #endregion
                         loginTimeout.Start();
@@ -273,7 +273,7 @@ namespace Solredex.CC
                 {
                     #region 获取token成功后使用token登录应用
                     uint seq = AppStaticData.Sequence;
-                    LoginRequest loginRequest = new LoginRequest(Protocols.Version.V_0001, seq, (ushort)10);
+                    LoginRequest loginRequest = new LoginRequest(Protocols.Version.V_0001, seq, 10);
                     lock (AppStaticData.CurrentUserInfo)
                     {
                         AppStaticData.CurrentUserInfo.Token = System.Text.Encoding.ASCII.GetString(reply.LoginToken);
@@ -281,11 +281,11 @@ namespace Solredex.CC
                         loginRequest.Password = AppStaticData.CurrentUserInfo.Password;
                         loginRequest.LoginToken = reply.LoginToken;
                         loginRequest.SocketAddress = GetIPEndPointListen().ToArray();
-                        loginRequest.ActiveState = AppStaticData.CurrentUserInfo.ActiveState == 1 ? ActiveStates.OnLine : ActiveStates.Hidden;
+                        loginRequest.ActiveState = AppStaticData.CurrentUserInfo.ActiveState == ActiveStates.OnLine ? ActiveStates.OnLine : ActiveStates.Hidden;
                     }
                     byte[] sendBuffer = new byte[2048];
-                    int tokenRequestSize = (int)loginRequest.Serialize(sendBuffer, 0);
-                    AppStaticData.AddSendList(new SendInfoModel { ID = seq, Sendbuffer = sendBuffer, Size = tokenRequestSize, SendIp = AppStaticData.ServerIp });
+                    int loginRequestSize = loginRequest.Serialize(sendBuffer, 0);
+                    AppStaticData.AddSendList(new SendInfoModel { ID = seq, Sendbuffer = sendBuffer, Size = loginRequestSize, SendIp = AppStaticData.ServerIp });
                     #endregion
                 }
                 else if (reply.MessageCode == MessageCode.Errer)
@@ -329,8 +329,8 @@ namespace Solredex.CC
                     }
 
                     #region 向服务端发送客户端环境信息
-                    uint seq3 = AppStaticData.Sequence;
-                    LoginRecordRequest loginRecordRequest = new LoginRecordRequest(Protocols.Version.V_0001, seq3, (ushort)10);
+                    uint recordSeq = AppStaticData.Sequence;
+                    LoginRecordRequest loginRecordRequest = new LoginRecordRequest(Protocols.Version.V_0001, recordSeq, 10);
 
                     RegistryKey reg = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion");
                     loginRecordRequest.Platform = System.Text.Encoding.ASCII.GetBytes(DigitalConvert.ToString(reg.GetValue("ProductName"),""));
@@ -340,9 +340,9 @@ namespace Solredex.CC
                     loginRecordRequest.UserIdentity = reply.UserIdentity;
                     loginRecordRequest.Client = null;
                     loginRecordRequest.ClientVersion = null;
-                    byte[] sendBuffer3 = new byte[2048];
-                    int tokenRequestSize3 = (int)loginRecordRequest.Serialize(sendBuffer3, 0);
-                    AppStaticData.AddSendList(new SendInfoModel { ID = seq3, Sendbuffer = sendBuffer3, Size = tokenRequestSize3, SendIp = AppStaticData.ServerIp });
+                    byte[] recordBuffer = new byte[2048];
+                    int recordRequestSize = loginRecordRequest.Serialize(recordBuffer, 0);
+                    AppStaticData.AddSendList(new SendInfoModel { ID = recordSeq, Sendbuffer = recordBuffer, Size = recordRequestSize, SendIp = AppStaticData.ServerIp });
                     #endregion
 
                     #region 读取个人信息
@@ -368,16 +368,16 @@ namespace Solredex.CC
                     #endregion
 
                     #region 从服务端下载群组并添加到群组列表
-                    uint seq4 = AppStaticData.Sequence;
-                    GroupDataRequest groupDataRequest = new GroupDataRequest(Protocols.Version.V_0001, seq4, Flags.DataDownload);
+                    uint groupSeq = AppStaticData.Sequence;
+                    GroupDataRequest groupDataRequest = new GroupDataRequest(Protocols.Version.V_0001, groupSeq, Flags.DataDownload);
                     lock (AppStaticData.CurrentUserInfo)
                     {
                         groupDataRequest.SessionKey = (uint)AppStaticData.CurrentUserInfo.AccountID;
                     }
                     groupDataRequest.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
-                    byte[] sendBuffer4 = new byte[2048];
-                    int tokenRequestSize4 = (int)groupDataRequest.Serialize(sendBuffer4, 0);
-                    AppStaticData.AddSendList(new SendInfoModel { ID = seq4, Sendbuffer = sendBuffer4, Size = tokenRequestSize4, SendIp = AppStaticData.ServerIp });
+                    byte[] groupBuffer = new byte[2048];
+                    int groupRequestSize = groupDataRequest.Serialize(groupBuffer, 0);
+                    AppStaticData.AddSendList(new SendInfoModel { ID = groupSeq, Sendbuffer = groupBuffer, Size = groupRequestSize, SendIp = AppStaticData.ServerIp });
                     #endregion
                     #endregion
                 }
@@ -407,7 +407,6 @@ namespace Solredex.CC
                 {
                     if (reply.Flag == Flags.DataDownload)
                     {
-                        Action action = null;
                         ObservableCollection<CarteGroup> list_Group = new ObservableCollection<CarteGroup>();
                         if (reply.GroupData != null)
                         {
@@ -429,7 +428,7 @@ namespace Solredex.CC
                         }
                         if (reply.GroupCount == list_Group.Count)
                         {
-                            m_logWait.Dispatcher.BeginInvoke(action = () =>
+                            m_logWait.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 lock (AppStaticData.GroupFriendList)
                                 {
@@ -443,7 +442,7 @@ namespace Solredex.CC
                                     // 增加【陌生人】
                                     AppStaticData.GroupFriendList.Add(new CarteGroup { GroupID = AppStaticData.GroupID_Stranger, GroupName = "陌生人" });
                                 }
-                            });
+                            }));
 
                             #region 从服务端下载好友并添加到群组列表中
                             uint seq = AppStaticData.Sequence;
@@ -454,8 +453,8 @@ namespace Solredex.CC
                                 friendDataRequest.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
                             }
                             byte[] sendBuffer = new byte[2048];
-                            int tokeSize = (int)friendDataRequest.Serialize(sendBuffer, 0);
-                            AppStaticData.AddSendList(new SendInfoModel { ID = seq, Sendbuffer = sendBuffer, Size = tokeSize, SendIp = AppStaticData.ServerIp });
+                            int friendRequestSize = friendDataRequest.Serialize(sendBuffer, 0);
+                            AppStaticData.AddSendList(new SendInfoModel { ID = seq, Sendbuffer = sendBuffer, Size = friendRequestSize, SendIp = AppStaticData.ServerIp });
                             #endregion
                         }
                     }
@@ -474,7 +473,6 @@ namespace Solredex.CC
                     {
                         lock (AppStaticData.GroupFriendList)
                         {
-                            Action action = null;
                             ObservableCollection<AccountInfoModel> list_Friend = new ObservableCollection<AccountInfoModel>();
                             if (reply.FriendData != null)
                             {
@@ -541,7 +539,7 @@ namespace Solredex.CC
                                 loginTimeout.Stop();
                                 isLoginSuccess = false;
                                 AppStaticData.LocalAccountInfoModelList.Clear();
-                                m_logWait.Dispatcher.BeginInvoke(action = () =>
+                                m_logWait.Dispatcher.BeginInvoke(new Action(() =>
                                 {
                                     lock (AppStaticData.GroupFriendList)
                                     {
@@ -556,7 +554,7 @@ namespace Solredex.CC
                                     {
                                         m_logWait.DialogResult = true;
                                     }
-                                });
+                                }));
                             }
                         }
                     }
@@ -658,9 +656,9 @@ namespace Solredex.CC
         #region 应用程序小化托盘
         private void SysTray_StateChanged(object sender, EventArgs e)
         {
-            if ((System.Windows.Application.Current.MainWindow).WindowState == System.Windows.WindowState.Minimized)
+            if (System.Windows.Application.Current.MainWindow.WindowState == System.Windows.WindowState.Minimized)
             {
-                (System.Windows.Application.Current.MainWindow).Visibility = Visibility.Hidden;
+                System.Windows.Application.Current.MainWindow.Visibility = Visibility.Hidden;
             }
         }
         #endregion

@@ -106,7 +106,7 @@ namespace Solredex.CC
             request.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
             request.SessionKey = (uint)AppStaticData.CurrentUserInfo.AccountID.Value;
             byte[] buffer = new byte[2048];
-            int size = (int)request.Serialize(buffer, 0);
+            int size = request.Serialize(buffer, 0);
             AppStaticData.NetWorkServer.Send(buffer, size, AppStaticData.ServerIp);
             System.Threading.Thread.Sleep(1000);
         }
@@ -155,7 +155,7 @@ namespace Solredex.CC
 
                                     request.ActiveState = state.Loginstatus;
                                     byte[] buffer = new byte[2048];
-                                    int size = (int)request.Serialize(buffer, 0);
+                                    int size = request.Serialize(buffer, 0);
                                     AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
                                 }
                             }
@@ -189,7 +189,7 @@ namespace Solredex.CC
 
                     request.ActiveState = state.Loginstatus;
                     byte[] buffer = new byte[2048];
-                    int size = (int)request.Serialize(buffer, 0);
+                    int size = request.Serialize(buffer, 0);
                     AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
                     //登录应答后 LoginStatusShow 显示此状态，心跳恢复
                     AppStaticData.CurrentUserInfo.ActiveState = state.Loginstatus;
@@ -228,7 +228,7 @@ namespace Solredex.CC
                 request.TargetUserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
 
                 byte[] buffer = new byte[2048];
-                int size = (int)request.Serialize(buffer, 0);
+                int size = request.Serialize(buffer, 0);
                 AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
             }
             catch (Exception)
@@ -302,7 +302,7 @@ namespace Solredex.CC
             request.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
 
             byte[] buffer = new byte[2048];
-            int size = (int)request.Serialize(buffer, 0);
+            int size = request.Serialize(buffer, 0);
             AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
         }
 
@@ -315,8 +315,7 @@ namespace Solredex.CC
             //自己在线的情况下
             if (AppStaticData.CurrentUserInfo.ActiveState != ActiveStates.OffLine)
             {
-                System.Threading.Monitor.Enter(AppStaticData.GroupFriendList);
-                try
+                lock (AppStaticData.GroupFriendList)
                 {
                     foreach (CarteGroup group in AppStaticData.GroupFriendList)
                     {
@@ -333,14 +332,10 @@ namespace Solredex.CC
                             request.ActiveState = (byte)enty.ActiveState;
 
                             byte[] buffer = new byte[2048];
-                            int size = (int)request.Serialize(buffer, 0);
+                            int size = request.Serialize(buffer, 0);
                             AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
                         }
                     }
-                }
-                finally
-                {
-                    System.Threading.Monitor.Exit(AppStaticData.GroupFriendList);
                 }
             }
         }
@@ -390,7 +385,7 @@ namespace Solredex.CC
                                     //个人直通车好友信息
                                     if (accountInfo.Creator == AppStaticData.CurrentUserInfo.AccountID)
                                     {
-                                        enty.Creator = accountInfo.Creator == null ? null : (long?)accountInfo.Creator;
+                                        enty.Creator = accountInfo.Creator;
                                     }
 
                                     #region 下载头像，卡片，图标
@@ -995,10 +990,9 @@ namespace Solredex.CC
         {
             try
             {
-                List<SendInfoModel> list;
                 Solredex.CC.Protocols.Head head = new Head();
                 head.Deserialize(message, 0);
-                lock (list = AppStaticData.SendList)
+                lock (AppStaticData.SendList)
                 {
                     AppStaticData.SendList.RemoveAll(m => m.ID == head.Sequence);
                 }
@@ -1100,8 +1094,7 @@ namespace Solredex.CC
                 }
                 else if (head.Command == Protocols.Commands.MessageRequest)
                 {
-                    Dispatcher dispatcher = Application.Current.Dispatcher;
-                    dispatcher.Invoke(new Action(() =>
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
                         try
                         {
@@ -1250,7 +1243,7 @@ namespace Solredex.CC
                                         {
                                             fileTransManager.Value.m_FileTransferModel.CurrentReceiver += 1;
                                             SendTransfer.SendiMRequestInfo(67, friendModel.IpAddress, transferModel);
-                                            chatWindow.SetProgressBar(transferModel.Id,transferModel.FileNumber, fileTransManager.Value.FormatBytes((double)((fileTransManager.Value.file_SubcontractSize * transferModel.FileNumber)), true));
+                                            chatWindow.SetProgressBar(transferModel.Id,transferModel.FileNumber, fileTransManager.Value.FormatBytes(fileTransManager.Value.file_SubcontractSize * transferModel.FileNumber, true));
                                         }
                                     }
                                 }
@@ -1265,7 +1258,7 @@ namespace Solredex.CC
                                     var fileTransManager = chatWindow.m_FileTransferManager.FirstOrDefault(m => m.Key == transferModel.Id);
                                     fileTransManager.Value.m_TransferInfoList.RemoveAll(m => m.Transfer.FileNumber == transferModel.FileNumber);
 
-                                    chatWindow.SetProgressBar(transferModel.Id,transferModel.FileNumber, fileTransManager.Value.FormatBytes((double)((fileTransManager.Value.file_SubcontractSize * transferModel.FileNumber)), true));
+                                    chatWindow.SetProgressBar(transferModel.Id,transferModel.FileNumber, fileTransManager.Value.FormatBytes(fileTransManager.Value.file_SubcontractSize * transferModel.FileNumber, true));
                                 }
                             }
                             //接收方传输完成
@@ -1318,19 +1311,19 @@ namespace Solredex.CC
                 {
                     try
                     {
-                        GroupDataReply level = new GroupDataReply();
-                        level.Deserialize(message, 0);
+                        GroupDataReply reply = new GroupDataReply();
+                        reply.Deserialize(message, 0);
 
-                        if (level.MessageCode == MessageCode.NotLogin)
+                        if (reply.MessageCode == MessageCode.NotLogin)
                         {
                             return;
                         }
 
-                        if (level.Flag == Protocols.Flags.DataDownload)
+                        if (reply.Flag == Protocols.Flags.DataDownload)
                         {
-                            if (level.GroupData != null)
+                            if (reply.GroupData != null)
                             {
-                                MemoryStream ms = new MemoryStream(level.GroupData);
+                                MemoryStream ms = new MemoryStream(reply.GroupData);
 
                                 for (int i = 0; i < ms.Length; i = i + 24)
                                 {
@@ -1342,16 +1335,15 @@ namespace Solredex.CC
 
                                     temp = new byte[16];
                                     ms.Read(temp, 0, temp.Length);
-                                    group.GroupName = System.Text.Encoding.Unicode.GetString(temp, 0, temp.Length).Trim(new char[] { '\0' });
+                                    group.GroupName = System.Text.Encoding.Unicode.GetString(temp, 0, temp.Length).Trim('\0');
                                 }
                             }
                         }
-                        else if (level.Flag == Protocols.Flags.DataUpload)
+                        else if (reply.Flag == Protocols.Flags.DataUpload)
                         {
-                            Dispatcher dispatcher = Application.Current.Dispatcher;
-                            dispatcher.Invoke(new Action(() =>
+                            Application.Current.Dispatcher.Invoke(new Action(() =>
                             {
-                                MemoryStream ms = new MemoryStream(level.GroupData);
+                                MemoryStream ms = new MemoryStream(reply.GroupData);
 
                                 for (int i = 0; i < ms.Length; i = i + 24)
                                 {
@@ -1363,19 +1355,18 @@ namespace Solredex.CC
 
                                     temp = new byte[16];
                                     ms.Read(temp, 0, temp.Length);
-                                    group.GroupName = System.Text.Encoding.Unicode.GetString(temp, 0, temp.Length).Trim(new char[] { '\0' });
+                                    group.GroupName = System.Text.Encoding.Unicode.GetString(temp, 0, temp.Length).Trim('\0');
 
                                     ContactsManagerTabControl contactsManager = AppStaticData.m_ContactsManagerTabControl as ContactsManagerTabControl;
                                     contactsManager.m_relationshipPanelControl.GroupEdit(group);
                                 }
                             }));
                         }
-                        else if (level.Flag == Protocols.Flags.DataDelete)
+                        else if (reply.Flag == Protocols.Flags.DataDelete)
                         {
-                            Dispatcher dispatcher = Application.Current.Dispatcher;
-                            dispatcher.Invoke(new Action(() =>
+                            Application.Current.Dispatcher.Invoke(new Action(() =>
                             {
-                                MemoryStream ms = new MemoryStream(level.GroupData);
+                                MemoryStream ms = new MemoryStream(reply.GroupData);
 
                                 for (int i = 0; i < ms.Length; i = i + 24)
                                 {
@@ -1387,7 +1378,7 @@ namespace Solredex.CC
 
                                     temp = new byte[16];
                                     ms.Read(temp, 0, temp.Length);
-                                    group.GroupName = System.Text.Encoding.Unicode.GetString(temp, 0, temp.Length).Trim(new char[] { '\0' });
+                                    group.GroupName = System.Text.Encoding.Unicode.GetString(temp, 0, temp.Length).Trim('\0');
 
                                     ContactsManagerTabControl contactsManager = AppStaticData.m_ContactsManagerTabControl as ContactsManagerTabControl;
                                     contactsManager.m_relationshipPanelControl.GroupDelete(group);
@@ -1428,7 +1419,7 @@ namespace Solredex.CC
                             request.ClientVersion = null;
 
                             byte[] buffer = new byte[2048];
-                            int size = (int)request.Serialize(buffer, 0);
+                            int size = request.Serialize(buffer, 0);
                             AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer, Size = size, SendIp = AppStaticData.ServerIp });
                             Thread.Sleep(1000);
                             //重建人脉管理：本地搜索、离线和分组应答都用到它
@@ -1452,9 +1443,9 @@ namespace Solredex.CC
                             groupDataRequest.SessionKey = (uint)AppStaticData.CurrentUserInfo.AccountID.Value;
                             groupDataRequest.UserIdentity = System.Text.Encoding.ASCII.GetBytes(AppStaticData.CurrentUserInfo.UserIdentity);
 
-                            byte[] buffer1 = new byte[2048];
-                            int size1 = (int)groupDataRequest.Serialize(buffer1, 0);
-                            AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = buffer1, Size = size1, SendIp = AppStaticData.ServerIp });
+                            byte[] groupBuffer = new byte[2048];
+                            int groupSize = groupDataRequest.Serialize(groupBuffer, 0);
+                            AppStaticData.AddSendList(new SendInfoModel() { ID = sequence, Sendbuffer = groupBuffer, Size = groupSize, SendIp = AppStaticData.ServerIp });
 
                         }
                         else if (loginReply.MessageCode == MessageCode.LoginErrer)
@@ -1500,7 +1491,7 @@ namespace Solredex.CC
 
                                     temp = new byte[16];
                                     ms.Read(temp, 0, temp.Length);
-                                    carte.UserAccount = System.Text.Encoding.ASCII.GetString(temp, 0, temp.Length).Trim(new char[] { '\0' });
+                                    carte.UserAccount = System.Text.Encoding.ASCII.GetString(temp, 0, temp.Length).Trim('\0');
                                 }));
                             }
                         }
@@ -1558,7 +1549,7 @@ namespace Solredex.CC
 
         }
 
-        public void SetWindowStartupLocation(Window window, int width = 2, int weight = 2)
+        public void SetWindowStartupLocation(Window window, int width = 2, int height = 2)
         {
             //获得屏幕的宽,高  
             double x = System.Windows.SystemParameters.WorkArea.Width;
@@ -1566,7 +1557,7 @@ namespace Solredex.CC
 
             //显示的位置赋值  
             window.Left = x - window.Width - width;
-            window.Top = y - window.Height - weight;
+            window.Top = y - window.Height - height;
         }
 
         #endregion
